@@ -269,7 +269,7 @@ internal sealed class Link : TextBlock
         VerticalAlignment = VerticalAlignment.Top;
     }
 
-    protected override void OnPointerEntered(PointerEventArgs e) => TextDecorations = TextDecorations.Underline;
+    protected override void OnPointerEntered(PointerEventArgs e) => TextDecorations = Avalonia.Media.TextDecorations.Underline;
 
     protected override void OnPointerExited(PointerEventArgs e) => TextDecorations = null;
 
