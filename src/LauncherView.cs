@@ -237,6 +237,29 @@ internal sealed class PlayButton : Control
         }
     }
 
+    /// <summary>A gold face over the whole button: dimmed until it may play, lighter under the
+    /// pointer, and turned over, with the word a pixel lower, while held.</summary>
+    public override void Render(DrawingContext context)
+    {
+        var whole = new Rect(Bounds.Size);
+        var lit = _enabled && _over;
+        var held = lit && _down;
+        var top = lit && !held ? Color.Parse("#F0CD7E") : Look.Gold;
+        var bottom = Color.Parse("#B8863A");
+        using (context.PushOpacity(_enabled ? 1 : 0.4))
+        {
+            context.DrawRectangle(new LinearGradientBrush
+            {
+                StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
+                EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative),
+                GradientStops = { new GradientStop(held ? bottom : top, 0), new GradientStop(held ? top : bottom, 1) }
+            }, new Pen(Look.Brush(Look.Edge), 2), whole.Deflate(1), 8, 8);
+            var word = new FormattedText("Play", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                new Typeface(Look.Title, FontStyle.Normal, FontWeight.Bold), 26, Look.Brush(Look.Background));
+            context.DrawText(word, new Point((whole.Width - word.Width) / 2, (whole.Height - word.Height) / 2 + (held ? 1 : 0)));
+        }
+    }
+
     protected override void OnPointerEntered(PointerEventArgs e) { _over = true; InvalidateVisual(); }
 
     protected override void OnPointerExited(PointerEventArgs e) { _over = _down = false; InvalidateVisual(); }
