@@ -1,3 +1,10 @@
+// ── Stand-in for CYNOREL's update service ────────────────────────
+//  The real service can't be had here. This one publishes a game folder as
+//  one signed release, {platform}/latest.json with its .sig and every file
+//  or piece under {platform}/files/, and serves that release on 127.0.0.1
+//  only. Its key is its own: a launcher built from this repo trusts only the
+//  key in Manifest.cs, and refuses these releases.
+
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -8,13 +15,6 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 
 namespace LorraNix.Stubs;
-
-// ── Stand-in for CYNOREL's update service ────────────────────────
-//  The real service can't be had here. This one publishes a game folder as
-//  one signed release, {platform}/latest.json with its .sig and every file
-//  or piece under {platform}/files/, and serves that release on 127.0.0.1
-//  only. Its key is its own: a launcher built from this repo trusts only the
-//  key in Manifest.cs, and refuses these releases.
 
 public sealed class UpdateService : IDisposable
 {

@@ -96,6 +96,21 @@ public sealed class UpdateTests : IDisposable
         return updater;
     }
 
+    /// <summary>Build 1 installed and build 2 published; the count of served files starts here.</summary>
+    async Task<string> OneInstalledTwoPublished()
+    {
+        Publish(Game(1), 1);
+        await Checked();
+        string two = Game(2);
+        Publish(two, 2);
+        _service!.Served.Clear();
+        return two;
+    }
+
+    /// <summary>The hash of realm.dat's middle piece, the one piece each build changes.</summary>
+    static string Middle(string game) =>
+        Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(game, "data", "realm.dat")).AsSpan(PieceSize, PieceSize)));
+
     string[] FilesServed() => _service!.Served.Where(p => p.Contains("/files/")).ToArray();
 
     /// <summary>The installed folder holds the game as published: bytes, executable bits, folders and links.</summary>
@@ -147,23 +162,18 @@ public sealed class UpdateTests : IDisposable
     [Fact]
     public async Task UpdatesOnlyWhatChanged()
     {
-        Publish(Game(1), 1);
-        await Checked();
-        string two = Game(2);
-        Publish(two, 2);
-        _service!.Served.Clear();
+        string two = await OneInstalledTwoPublished();
 
         Updater updater = await Checked();
 
         Assert.Equal((Phase.Ready, "Up to date", "Build 2"), (updater.Phase, updater.Status, updater.Detail));
         Same(two, Live);
         // Only realm.dat's middle piece travels; its other pieces and every other file come from build 1.
-        string middle = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(two, "data", "realm.dat")).AsSpan(PieceSize, PieceSize)));
-        Assert.Equal([$"{Platform}/files/{middle}"], FilesServed());
+        Assert.Equal([$"{Platform}/files/{Middle(two)}"], FilesServed());
         Assert.False(Directory.Exists(Path.Combine(_home, "previous")));
         Assert.False(Directory.Exists(Path.Combine(_home, "staging")));
 
-        _service.Served.Clear();
+        _service!.Served.Clear();
         Updater again = await Checked();
         Assert.Equal((Phase.Ready, "Up to date"), (again.Phase, again.Status));
         Assert.Empty(FilesServed());
@@ -224,34 +234,23 @@ public sealed class UpdateTests : IDisposable
     [Fact]
     public async Task ADamagedDownloadLeavesTheInstalledBuild()
     {
-        string one = Game(1);
-        Publish(one, 1);
-        await Checked();
-        string files = Path.Combine(_release, Platform, "files");
-        string[] before = Directory.GetFiles(files);
-        Publish(Game(2), 2);
-        foreach (string added in Directory.GetFiles(files).Except(before))
-        {
-            File.WriteAllBytes(added, new byte[new FileInfo(added).Length]);
-        }
+        string two = await OneInstalledTwoPublished();
+        string served = Path.Combine(_release, Platform, "files", Middle(two));
+        File.WriteAllBytes(served, new byte[new FileInfo(served).Length]);
 
         Updater updater = await Checked();
 
         Assert.Equal((Phase.Ready, "The update didn't finish.", true, 1), (updater.Phase, updater.Status, updater.CanPlay, updater.InstalledBuild));
-        Same(one, Live);
+        Same(Game(1), Live);
     }
 
     [Fact]
     public async Task AFileChangedOnDiskSinceInstallIsFetchedAgain()
     {
-        Publish(Game(1), 1);
-        await Checked();
+        string two = await OneInstalledTwoPublished();
         // Same size, other bytes: the old build is trusted by size until its copy is hashed.
         string lore = Path.Combine(Live, "data", "lore.txt");
         File.WriteAllText(lore, new string('x', (int)new FileInfo(lore).Length));
-        string two = Game(2);
-        Publish(two, 2);
-        _service!.Served.Clear();
 
         Updater updater = await Checked();
 
