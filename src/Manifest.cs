@@ -1,5 +1,8 @@
 using System;
-using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
 
 namespace LorraNix;
 
@@ -21,11 +24,11 @@ public sealed record Manifest(int Build, string Date, int MinimumLauncher, strin
 		byte[] sigBytes;
 		// The signature arrives as base64 text. Trimming drops surrounding whitespace, such as a
 		// trailing newline, which would otherwise fail decoding.
-		try { sigBytes = Convert.FromBase64String(global::System.Text.Encoding.UTF8.GetString(signature).Trim()); }
+		try { sigBytes = Convert.FromBase64String(Encoding.UTF8.GetString(signature).Trim()); }
 		catch (FormatException) { throw refuse; }
-		var verify = new global::Org.BouncyCastle.Crypto.Signers.Ed25519Signer();
+		var verify = new Ed25519Signer();
 		// The key is read as 32 bytes starting at offset 0.
-		verify.Init(false, new global::Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters(UpdateServiceKey, 0));
+		verify.Init(false, new Ed25519PublicKeyParameters(UpdateServiceKey, 0));
 		// The signature covers these exact bytes. Parsing and re-serializing first would change
 		// them and fail the check.
 		verify.BlockUpdate(json, 0, json.Length);
@@ -39,8 +42,8 @@ public sealed record Manifest(int Build, string Date, int MinimumLauncher, strin
 	/// <summary>The bytes as a build — on bytes that already checked out: <see cref="Verified"/> is the way in for anything that came over the wire. Null on malformed.</summary>
 	public static Manifest? Read(byte[] json) {
 		// Malformed JSON yields null rather than throwing, leaving the caller to decide.
-		try { return global::System.Text.Json.JsonSerializer.Deserialize(json, ManifestJson.Default.Manifest); }
-		catch (global::System.Text.Json.JsonException) { return null; }
+		try { return JsonSerializer.Deserialize(json, ManifestJson.Default.Manifest); }
+		catch (JsonException) { return null; }
 	}
 }
 
