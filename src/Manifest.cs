@@ -13,7 +13,7 @@ namespace LorraNix;
 /// </summary>
 public sealed record Manifest(int Build, string Date, int MinimumLauncher, string App, long Size, long Download,
 	string Notes, string[] Directories, ManifestFile[] Files, ManifestLink[] Links) {
-	static readonly byte[] UpdateServiceKey = Convert.FromBase64String("yruw5ZcVq8m/Xfs97AxKTxatuNOyyJTJP2BnSVwTA7Q="); // the update service's release key: Ed25519.
+	static readonly byte[] UpdateServiceKey = Convert.FromBase64String(Release.PublicKey); // the update service's release key: Ed25519.
 
 	/// <summary>
 	/// The build, but only after the base64 signature checks out against the raw bytes; refused otherwise.

@@ -145,7 +145,7 @@ internal static class Program
         {
             Directory.CreateDirectory(dir);
             File.WriteAllText(log,
-                $"LorraNix {1}, {System.Runtime.InteropServices.RuntimeInformation.OSDescription}, " +
+                $"LorraNix {Release.LauncherBuild}, {System.Runtime.InteropServices.RuntimeInformation.OSDescription}, " +
                 $"{DateTime.Now:yyyy-MM-dd HH:mm}\n{e}\n");
         }
         catch (Exception) { }

@@ -47,7 +47,7 @@ public sealed class Updater
         string? configured = Environment.GetEnvironmentVariable("CYNOREL_UPDATES");
         // A trailing slash is required. Without it, relative paths resolved against the base would
         // replace its last segment.
-        string server = configured is { Length: > 0 } ? configured : "http://203.0.113.10:43600/";
+        string server = configured is { Length: > 0 } ? configured : Release.UpdatesUrl;
         _updates = new(server.EndsWith('/') ? server : server + "/");
 
         string? platform = Environment.GetEnvironmentVariable("CYNOREL_PLATFORM");
@@ -174,9 +174,9 @@ public sealed class Updater
 
         Notes = latest.Notes;
 
-        // The number 1 is the launcher's own level. Any release that asks for more stops here
-        // before anything is downloaded.
-        if (latest.MinimumLauncher > 1)
+        // Any release that asks for more than the launcher's own level stops here before anything
+        // is downloaded.
+        if (latest.MinimumLauncher > Release.LauncherBuild)
         {
             NewLauncherNeeded = true;
             Say(GameInstalled ? Phase.Ready : Phase.Failed,
@@ -744,7 +744,7 @@ public sealed class Updater
         string notes, bool canPlay, bool newLauncher = false)
     {
         Home = "";
-        _updates = new("http://203.0.113.10:43600/");
+        _updates = new(Release.UpdatesUrl);
         _platform = "win";
         _http = new();
         Phase = phase;
