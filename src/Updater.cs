@@ -5,7 +5,6 @@ using System.Text.Json;
 
 namespace LorraNix;
 
-// ── Namespace LorraNix ───────────────────────────────────────
 //  The updater proper: finds out what build is current, works out what one
 //  machine is missing, downloads it beside the game, and switches over once
 //  every byte has been checked. Nothing here knows Avalonia exists.
@@ -18,7 +17,7 @@ namespace LorraNix;
 public sealed class Updater
 {
     // Files downloaded at once, each over its own connection.
-    const int Churn = 4;
+    const int Connections = 4;
 
     // How long a request may go without progress before it is given up.
     static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
@@ -58,7 +57,7 @@ public sealed class Updater
         // Many requests flow to one host at once.
         _http = new(new SocketsHttpHandler
         {
-            MaxConnectionsPerServer = Churn,
+            MaxConnectionsPerServer = Connections,
             AutomaticDecompression = DecompressionMethods.None,
             ConnectTimeout = Patience,
         });
@@ -211,7 +210,7 @@ public sealed class Updater
         }
 
         string staging = Path.Combine(Home, "staging");
-        int looped = 0;
+        bool distrusted = false;
 
         try
         {
@@ -304,7 +303,7 @@ public sealed class Updater
                 Task ticker = Task.Run(Ticker);
                 try
                 {
-                    await Task.WhenAll(Enumerable.Range(0, Churn).Select(_ => Task.Run(Worker)));
+                    await Task.WhenAll(Enumerable.Range(0, Connections).Select(_ => Task.Run(Worker)));
                 }
                 finally
                 {
@@ -329,7 +328,7 @@ public sealed class Updater
         catch (DamagedException) when (trustOld)
         {
             // The old build can't be trusted: go again without it.
-            looped = 1;
+            distrusted = true;
         }
         catch (Exception e)
         {
@@ -340,7 +339,7 @@ public sealed class Updater
                 "The update didn't finish.", Reason(e));
         }
 
-        if (looped == 1)
+        if (distrusted)
         {
             await Install(latest, json, false);
         }
@@ -472,10 +471,10 @@ public sealed class Updater
                         {
                             bytes = File.ReadAllBytes(part);
                         }
-                        else if (old.Chunks.TryGetValue(p.Sha256, out (string File, long At) at))
+                        else if (old.Chunks.TryGetValue(p.Sha256, out (string File, long Offset) at))
                         {
                             using var from = File.OpenRead(Inside(old.Root, at.File));
-                            from.Seek(at.At, SeekOrigin.Begin);
+                            from.Seek(at.Offset, SeekOrigin.Begin);
                             // ReadExactly throws if the old file ends before p.Size bytes, so a
                             // short file cannot yield a silently short piece.
                             bytes = new byte[p.Size];
