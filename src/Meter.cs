@@ -9,12 +9,12 @@ namespace LorraNix;
 internal sealed class Meter
 {
     private long _done;
-    private long total;
+    private readonly long _total;
     private readonly List<(DateTime At, long Done)> _samples;
 
     public Meter(long total)
     {
-        this.total = total;
+        _total = total;
         _samples = new();
     }
 
@@ -34,7 +34,7 @@ internal sealed class Meter
             var dt = (now - first.At).TotalSeconds;
             // Speed stays zero until the window spans over half a second, avoiding wild readings
             // from tiny intervals.
-            return (Math.Min(done, total), dt <= .5 ? 0 : Math.Max(0, (long)((done - first.Done) / dt)));
+            return (Math.Min(done, _total), dt <= .5 ? 0 : Math.Max(0, (long)((done - first.Done) / dt)));
         }
     }
 }
