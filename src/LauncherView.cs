@@ -68,9 +68,9 @@ internal sealed class LauncherView : Canvas
 
         // ------------------------------------------------------------------- news
 
-        var the = Look.Label("What's new", Look.Title, 20, Look.Gold, true);
-        the.Margin = new Thickness(0, 0, 0, 10);
-        DockPanel.SetDock(the, Dock.Top);
+        var heading = Look.Label("What's new", Look.Title, 20, Look.Gold, true);
+        heading.Margin = new Thickness(0, 0, 0, 10);
+        DockPanel.SetDock(heading, Dock.Top);
         var news = new Border
         {
             Width = 360, Height = 400, Padding = new Thickness(18), CornerRadius = new CornerRadius(8),
@@ -78,7 +78,7 @@ internal sealed class LauncherView : Canvas
             BorderThickness = new Thickness(2),
             BoxShadow = new BoxShadows(new BoxShadow { Blur = 20, Color = Color.FromArgb(128, 0, 0, 0) })
         };
-        news.Child = new DockPanel { Children = { the, new Scroller { Child = _notes } } };
+        news.Child = new DockPanel { Children = { heading, new Scroller { Child = _notes } } };
         Place(news, 580, 40);
 
         // ----------------------------------------------------------------- action

@@ -5,7 +5,7 @@ using Avalonia.Media.Fonts;
 namespace LorraNix;
 
 /// <summary>The launcher's look: gold on charcoal, with the fonts embedded under
-/// Launcher/Assets/Title and Launcher/Assets/Body.</summary>
+/// Assets/Title and Assets/Body.</summary>
 internal static class Look
 {
     public static readonly Color Background = Color.Parse("#1B1712");
@@ -51,6 +51,6 @@ internal static class Look
         {
             Text = text, FontFamily = font, FontSize = size,
             Foreground = Brush(colour), FontWeight = bold ? FontWeight.Bold : FontWeight.Normal,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap
         };
 }

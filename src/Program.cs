@@ -110,7 +110,7 @@ internal static class Program
         // pixels.
         AppBuilder.Configure<App>()
             .UseSkia()
-            .UseHeadless(new Avalonia.Headless.AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .SetupWithoutStarting();
 
         var updater = state switch
