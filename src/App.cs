@@ -6,7 +6,7 @@ using Avalonia.Themes.Simple;
 
 namespace LorraNix;
 
-internal sealed class App : Avalonia.Application
+internal sealed class App : Application
 {
     public override void Initialize()
     {
