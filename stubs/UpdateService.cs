@@ -3,7 +3,7 @@
 //  one signed release, {platform}/latest.json with its .sig and every file
 //  or piece under {platform}/files/, and serves that release on 127.0.0.1
 //  only. Its key is its own: a launcher built from this repo trusts only the
-//  key in Manifest.cs, and refuses these releases.
+//  key in Release.cs, and refuses these releases.
 
 using System.Collections.Concurrent;
 using System.IO.Compression;
